@@ -305,7 +305,7 @@ sealed class MfH264Decoder : IVideoDecoder, IDisposable
         // STREAM_CHANGE (mid-stream resolution switch).
     }
 
-    public List<(int w, int h, byte[] bgra)> Decode(byte[] h264)
+    public List<(int w, int h, byte[] bgr)> Decode(byte[] h264)
     {
         var outs = new List<(int, int, byte[])>();
         EnsureIn(h264.Length);

@@ -24,5 +24,5 @@ internal interface IVideoEncoder : IDisposable
 internal interface IVideoDecoder : IDisposable
 {
     /// <summary>Decode one H.264 frame into zero or more BGRA frames with their size.</summary>
-    List<(int Width, int Height, byte[] Bgra)> Decode(byte[] h264);
+    List<(int w, int h, byte[] bgr)> Decode(byte[] h264);
 }
