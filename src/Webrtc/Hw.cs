@@ -192,8 +192,8 @@ sealed class MfH264Encoder : IVideoEncoder, IDisposable
         inT.Set(Mfg.MT_FRAME_RATE, ((ulong)(uint)fps << 32) | 1);
         inT.Set(Mfg.MT_INTERLACE, 2u); inT.Set(Mfg.MT_PAR, 1uL << 32 | 1);
         _t.SetInputType(0, inT, 0);
-        _t.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
-        _t.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
+        _t.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
+        _t.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         _inBuf = MediaFactory.MFCreateMemoryBuffer(_w * _h * 3 / 2);
         _inSample = MediaFactory.MFCreateSample();
         _inSample.AddBuffer(_inBuf);
@@ -260,7 +260,7 @@ sealed class MfH264Encoder : IVideoEncoder, IDisposable
     public void Dispose()
     {
         // End of stream is signalled best-effort, and teardown continues even if it fails.
-        try { _t.ProcessMessage(TMessageType.NotifyEndOfStream, 0); } catch { }
+        try { _t.ProcessMessage(TMessageType.MessageNotifyEndOfStream, 0); } catch { }
         Mfg.Drop(_inSample); Mfg.Drop(_inBuf);
         try { _t.Dispose(); } catch { }
     }

@@ -1,0 +1,23 @@
+using HostAgent.Webrtc;
+using Xunit;
+
+public class CodecTests
+{
+    [Fact]
+    public void FramesThroughTheFactoriesComeBackAtSizeWithTheCentreColour()
+    {
+        const int W = 320, H = 240;
+        var bgra = new byte[W * H * 4];
+        for (int i = 0; i < bgra.Length; i += 4) { bgra[i] = 220; bgra[i + 1] = 90; bgra[i + 2] = 40; bgra[i + 3] = 255; }
+        var log = new List<string>();
+        using var enc = H264EncoderFactory.Create(W, H, 30, 1_000_000, log.Add);
+        using var dec = H264DecoderFactory.Create(log.Add);
+        var frames = new List<(int w, int h, byte[] bgr)>();
+        for (int n = 0; n < 5; n++) frames.AddRange(dec.Decode(enc.Encode(bgra)));
+        Assert.NotEmpty(frames);
+        var (w, h, bgr) = frames[frames.Count - 1];
+        Assert.Equal((W, H), (w, h));
+        int o = (H / 2 * W + W / 2) * 3;
+        Assert.InRange(bgr[o], 200, 240); Assert.InRange(bgr[o + 1], 70, 110); Assert.InRange(bgr[o + 2], 20, 60);
+    }
+}
