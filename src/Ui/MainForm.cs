@@ -85,7 +85,7 @@ public sealed class MainForm : Form
         _update.Click += async (_, _) =>
         {
             _update.Enabled = false;
-            if (await Updater.DownloadAndApplyAsync(new Progress<int>(p => _update.Text = $"Downloading update… {p}%"))) Application.Exit();
+            if (await Updater.DownloadAndApplyAsync(new Progress<int>(p => { if (!_update.Enabled) _update.Text = $"Downloading update… {p}%"; }))) Application.Exit();
             else { _update.Text = "Update failed"; _update.Enabled = true; }
         };
 
