@@ -1,3 +1,4 @@
+using HostAgent.Audio;
 using HostAgent.Webrtc;
 using Xunit;
 
@@ -19,5 +20,24 @@ public class CodecTests
         Assert.Equal((W, H), (w, h));
         int o = (H / 2 * W + W / 2) * 3;
         Assert.InRange(bgr[o], 200, 240); Assert.InRange(bgr[o + 1], 70, 110); Assert.InRange(bgr[o + 2], 20, 60);
+    }
+
+    [Fact]
+    public void OpusToneComesBackWithItsEnergy()
+    {
+        var enc = new OpusAudioEncoder();
+        var dec = new OpusAudioDecoder();
+        double sent = 0, back = 0;
+        for (int f = 0; f < 25; f++)
+        {
+            var pcm = new short[OpusAudioEncoder.FrameSamples];
+            for (int i = 0; i < pcm.Length; i++) pcm[i] = (short)(8000 * Math.Sin(2 * Math.PI * 440 * (f * pcm.Length + i) / 48000));
+            var got = dec.Decode(enc.Encode(pcm));
+            Assert.Equal(pcm.Length, got.Length);
+            if (f < 5) continue;   // past the codec's start-up
+            sent += pcm.Sum(s => (double)s * s);
+            back += got.Sum(s => (double)s * s);
+        }
+        Assert.InRange(back / sent, 0.8, 1.2);
     }
 }
