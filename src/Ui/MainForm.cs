@@ -38,7 +38,7 @@ public sealed class MainForm : Form
         ClientSize = new Size(1100, 700);
         KeyPreview = true;
 
-        var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(4) };
+        var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(4), WrapContents = false };
         top.Controls.AddRange(new Control[] { new Label { Text = "Server", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, Server,
             new Label { Text = "Machine", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, Machine,
             new Label { Text = "Password", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, Password, ConnectButton, _disconnect, _status });

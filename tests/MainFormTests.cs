@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Windows.Forms;
+using HostAgent.Ui;
+using Xunit;
+
+namespace Tests;
+
+/// The main window, connected through its own fields to the broker and host stand-ins.
+public class MainFormTests
+{
+    [Fact]
+    public void WindowShowsTheRemoteScreenAndTheHostsChat()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "form_test_" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(dir, "offer.txt"), "offer");
+        // The window checks for updates at start: the update setting must point at the test's server first.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(UpdaterTests).TypeHandle);
+        using var broker = new Broker();
+        using var host = new HostProcess(broker, "room", "pw", dir, Path.Combine(dir, "offer.txt"));
+        MainForm? form = null;
+        var ui = new Thread(() => { form = new MainForm(); Application.Run(form); });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        T Ui<T>(Func<T> f) => (T)form!.Invoke(f);
+        bool Until(Func<bool> ok) { var sw = Stopwatch.StartNew(); while (!ok() && sw.ElapsedMilliseconds < 20000) Thread.Sleep(50); return ok(); }
+        try
+        {
+            Assert.True(Until(() => form != null && form.IsHandleCreated));
+            Ui(() => { form!.Server.Text = broker.Url; form.Machine.Text = "room"; form.Password.Text = "pw"; form.ConnectButton.PerformClick(); return 0; });
+            Assert.True(Until(() => Ui(() => form!.Screen.Image?.Width == 320)), "no frame in the picture");
+            host.Send("hello from the host");
+            Assert.True(Until(() => Ui(() => Texts(form!.Chat).Contains("hello from the host"))), "no chat line in the ChatView");
+        }
+        finally
+        {
+            if (form != null) form.Invoke(new Action(form.Close));
+            ui.Join(10000);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    static IEnumerable<string> Texts(Control c) => c.Controls.Cast<Control>().SelectMany(x => Texts(x).Append(x.Text));
+}
