@@ -17,7 +17,7 @@ public sealed class MainForm : Form
     internal readonly Button ConnectButton = new() { Text = "Connect", AutoSize = true };
     readonly Button _disconnect = new() { Text = "Disconnect", AutoSize = true, Enabled = false };
     readonly Label _status = new() { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-    internal readonly PictureBox Screen = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
+    internal readonly PictureBox Screen = new ScreenBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
     internal readonly ChatView Chat = new() { Dock = DockStyle.Fill };
     readonly TextBox _chatInput = new() { Dock = DockStyle.Bottom };
     readonly Label _fileStatus = new() { AutoSize = true, MaximumSize = new Size(290, 0) };
@@ -36,7 +36,6 @@ public sealed class MainForm : Form
     {
         Text = "DALRIVIO";
         ClientSize = new Size(1100, 700);
-        KeyPreview = true;
 
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(4), WrapContents = false };
         top.Controls.AddRange(new Control[] { new Label { Text = "Server", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, Server,
@@ -92,8 +91,8 @@ public sealed class MainForm : Form
         Screen.MouseMove += (_, e) => SendMouse(e, "move", false);
         Screen.MouseDown += (_, e) => SendMouse(e, e.Button.ToString().ToLowerInvariant(), true);
         Screen.MouseUp += (_, e) => SendMouse(e, e.Button.ToString().ToLowerInvariant(), false);
-        KeyDown += (_, e) => SendKey(e, true);
-        KeyUp += (_, e) => SendKey(e, false);
+        Screen.KeyDown += (_, e) => SendKey(e, true);
+        Screen.KeyUp += (_, e) => SendKey(e, false);
 
         _infoTimer.Tick += (_, _) => ShowInfo();
         _infoTimer.Start();
@@ -173,12 +172,13 @@ public sealed class MainForm : Form
     void SendMouse(MouseEventArgs e, string button, bool down)
     {
         if (_session == null || Screen.Width == 0 || Screen.Height == 0) return;
+        if (down) Screen.Focus();   // a click on the screen sends the keys that follow to the remote machine
         _session.SendInput(new { t = "mouse", x = e.X / (double)Screen.Width, y = e.Y / (double)Screen.Height, button, down });
     }
 
     void SendKey(KeyEventArgs e, bool down)
     {
-        if (_session == null || ActiveControl is TextBox) return;
+        if (_session == null) return;
         _session.SendInput(new { t = "key", key = (int)e.KeyCode, down });
     }
 
@@ -187,6 +187,13 @@ public sealed class MainForm : Form
         var s = _session;
         if (s == null) { _info.Text = ""; return; }
         _info.Text = $"{_hostName} {_hostBuild}  {_hostStat}\n{_localUser}  RTT {(s.LastRttMs < 0 ? "—" : s.LastRttMs + " ms")}  {s.ConnType()}";
+    }
+
+    /// The remote screen takes the focus and every key, so that keys go to the remote machine.
+    sealed class ScreenBox : PictureBox
+    {
+        public ScreenBox() { SetStyle(ControlStyles.Selectable, true); TabStop = true; }
+        protected override bool IsInputKey(Keys keyData) => true;
     }
 
     void ShowService() =>
