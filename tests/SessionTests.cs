@@ -72,6 +72,11 @@ public class SessionTests : IDisposable
             s.HostBuildReported += b => build = b;
         });
         Assert.Equal(2, _monitors);
+        Assert.Equal("Direct (LAN)", s.ConnType());
+        s.SendMonitor(1);
+        _host.WaitFor("monitor 1");
+        s.SendInput(new { t = "key", key = 65, down = true });
+        _host.WaitFor("input {\"t\":\"key\",\"key\":65,\"down\":true}");
         // FramesDecoded counts the video's frames only: one FrameReady more is the still.
         Until(() => s.FramesDecoded >= 3 && frames > s.FramesDecoded, "video frames and the still");
         Assert.All(sizes, z => Assert.Equal(new Size(320, 240), z));
