@@ -17,24 +17,19 @@ public class MainFormTests
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(UpdaterTests).TypeHandle);
         using var broker = new Broker();
         using var host = new HostProcess(broker, "room", "pw", dir, Path.Combine(dir, "offer.txt"));
-        MainForm? form = null;
-        var ui = new Thread(() => { form = new MainForm(); Application.Run(form); });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        T Ui<T>(Func<T> f) => (T)form!.Invoke(f);
+        var form = UiThread.Run(() => { var f = new MainForm(); f.Show(); return f; });
+        T Ui<T>(Func<T> f) => UiThread.Run(f);
         bool Until(Func<bool> ok) { var sw = Stopwatch.StartNew(); while (!ok() && sw.ElapsedMilliseconds < 20000) Thread.Sleep(50); return ok(); }
         try
         {
-            Assert.True(Until(() => form != null && form.IsHandleCreated));
-            Ui(() => { form!.Server.Text = broker.Url; form.Machine.Text = "room"; form.Password.Text = "pw"; form.ConnectButton.PerformClick(); return 0; });
-            Assert.True(Until(() => Ui(() => form!.Screen.Image?.Width == 320)), "no frame in the picture");
+            Ui(() => { form.Server.Text = broker.Url; form.Machine.Text = "room"; form.Password.Text = "pw"; form.ConnectButton.PerformClick(); return 0; });
+            Assert.True(Until(() => Ui(() => form.Screen.Image?.Width == 320)), "no frame in the picture");
             host.Send("hello from the host");
-            Assert.True(Until(() => Ui(() => Texts(form!.Chat).Contains("hello from the host"))), "no chat line in the ChatView");
+            Assert.True(Until(() => Ui(() => Texts(form.Chat).Contains("hello from the host"))), "no chat line in the ChatView");
         }
         finally
         {
-            if (form != null) form.Invoke(new Action(form.Close));
-            ui.Join(10000);
+            Ui(() => { form.Close(); return 0; });
             Directory.Delete(dir, true);
         }
     }

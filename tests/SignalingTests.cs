@@ -64,6 +64,7 @@ public class SignalingTests
         Assert.Equal("no-peer", none.Next("error").GetProperty("code").GetString());
 
         await using var host = await Join(b, "r2", "pw", "host");
+        host.Next("joined");
         await using var wrong = await Join(b, "r2", "nope", "controller");
         Assert.Equal("bad-token", wrong.Next("error").GetProperty("code").GetString());
 
