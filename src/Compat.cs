@@ -1,8 +1,7 @@
-// net48 has not the .NET 5+ members that the sources call; these extension members give them the
+// net48 lacks the .NET 5+ members that the sources call; these extension members give them the
 // same meaning, so the calling lines stay as written. ProcessPath has no value on .NET Framework:
 // callers fall back to Application.ExecutablePath.
 using System.IO;
-using System.Reflection;
 
 namespace HostAgent;
 
