@@ -4,11 +4,10 @@ using System.Net.Sockets;
 
 namespace Tests;
 
-/// Runs the signaling broker stand-in (stubs/Broker, .NET 10) on a free 127.0.0.1 port, building it
-/// first when its Broker.dll is missing; Dispose stops it.
+/// Runs the signaling broker stand-in (stubs/Broker, .NET 10, built with the tests) on a free
+/// 127.0.0.1 port; Dispose stops it.
 public sealed class Broker : IDisposable
 {
-    private static readonly object BuildLock = new();
     private readonly Process _p;
     public readonly int Port;
     public string Url => $"ws://127.0.0.1:{Port}/";
@@ -19,14 +18,6 @@ public sealed class Broker : IDisposable
         while (!Directory.Exists(Path.Combine(dir, "stubs", "Broker"))) dir = Directory.GetParent(dir)!.FullName;
         dir = Path.Combine(dir, "stubs", "Broker");
         var dll = Path.Combine(dir, "bin", "Debug", "net10.0", "Broker.dll");
-        lock (BuildLock)
-            if (!File.Exists(dll))
-                using (var b = Process.Start(new ProcessStartInfo("dotnet", $"build \"{dir}\"") { UseShellExecute = false, RedirectStandardOutput = true })!)
-                {
-                    var log = b.StandardOutput.ReadToEnd();
-                    b.WaitForExit();
-                    if (b.ExitCode != 0) throw new Exception("building the broker failed:\n" + log);
-                }
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" {Port}") { UseShellExecute = false, RedirectStandardOutput = true };
