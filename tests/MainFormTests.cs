@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows.Forms;
 using HostAgent.Ui;
 using Xunit;
@@ -24,6 +25,16 @@ public class MainFormTests
         {
             Ui(() => { form.Server.Text = broker.Url; form.Machine.Text = "room"; form.Password.Text = "pw"; form.ConnectButton.PerformClick(); return 0; });
             Assert.True(Until(() => Ui(() => form.Screen.Image?.Width == 320)), "no frame in the picture");
+            // A click on the top-left corner of the 320x240 image as Zoom draws it is the remote screen's 0,0.
+            Ui(() =>
+            {
+                var c = form.Screen;
+                double k = Math.Min(c.Width / 320.0, c.Height / 240.0);
+                var at = new MouseEventArgs(MouseButtons.Left, 1, (int)((c.Width - 320 * k) / 2), (int)((c.Height - 240 * k) / 2), 0);
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { at });
+                return 0;
+            });
+            host.WaitFor("input {\"t\":\"mouse\",\"x\":0,\"y\":0,");
             host.Send("hello from the host");
             Assert.True(Until(() => Ui(() => Texts(form.Chat).Contains("hello from the host"))), "no chat line in the ChatView");
         }

@@ -173,7 +173,11 @@ public sealed class MainForm : Form
     {
         if (_session == null || Screen.Width == 0 || Screen.Height == 0) return;
         if (down) Screen.Focus();   // a click on the screen sends the keys that follow to the remote machine
-        _session.SendInput(new { t = "mouse", x = e.X / (double)Screen.Width, y = e.Y / (double)Screen.Height, button, down });
+        // Zoom draws the image scaled by min(W/w, H/h) and centred: x and y are fractions across it.
+        var img = Screen.Image;
+        double w = img?.Width ?? Screen.Width, h = img?.Height ?? Screen.Height, k = Math.Min(Screen.Width / w, Screen.Height / h);
+        double x = (e.X - (Screen.Width - w * k) / 2) / (w * k), y = (e.Y - (Screen.Height - h * k) / 2) / (h * k);
+        _session.SendInput(new { t = "mouse", x = Math.Max(0, Math.Min(1, x)), y = Math.Max(0, Math.Min(1, y)), button, down });
     }
 
     void SendKey(KeyEventArgs e, bool down)
