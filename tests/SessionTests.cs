@@ -94,11 +94,13 @@ public class SessionTests : IDisposable
         var chats = new BlockingCollection<string>();
         var clips = new BlockingCollection<string>();
         var downloaded = new TaskCompletionSource<(string Path, string Name)>();
+        var copied = new TaskCompletionSource<List<string>>();
         await using var s = await Connected(s =>
         {
             s.ChatReceived += chats.Add;
             s.ClipboardReceived += clips.Add;
             s.FileDownloaded += (p, n) => downloaded.TrySetResult((p, n));
+            s.ClipboardFilesReceived += l => copied.TrySetResult(l);
         });
 
         _host.Send("hello controller");
@@ -119,11 +121,31 @@ public class SessionTests : IDisposable
         _host.WaitFor("uploaded ");
         Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Path.Combine(_upDir, "up.bin")));
 
+        // Copied files both ways: a folder with a file inside, and a file.
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "copied")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "inner.bin"), Bytes(50000, 3));
+        var single = Path.Combine(_dir, "single.txt");
+        File.WriteAllText(single, "copied text file");
+        Assert.True(s.SendClipboardFiles(new() { folder, single }, false));
+        var atHost = _host.WaitFor("clipboard files: ").Substring(17).Split(new[] { ", " }, StringSplitOptions.None);
+        AssertSameFiles(folder, single, atHost);
+        _host.Send($"/files {folder} {single}");
+        AssertSameFiles(folder, single, Within(copied.Task));
+        foreach (var p in atHost) if (Directory.Exists(p)) Directory.Delete(Path.GetDirectoryName(p), true);
+
         s.RequestDownload();
         var (path, fileName) = Within(downloaded.Task);
         Assert.Equal("offer.bin", fileName);
         Assert.Equal(File.ReadAllBytes(_offer), File.ReadAllBytes(path));
         File.Delete(path);
+    }
+
+    private static void AssertSameFiles(string folder, string file, IEnumerable<string> received)
+    {
+        var dir = Assert.Single(received, Directory.Exists);
+        Assert.Equal("copied", Path.GetFileName(dir));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "inner.bin")), File.ReadAllBytes(Path.Combine(dir, "inner.bin")));
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Assert.Single(received, File.Exists)));
     }
 
     [Fact]

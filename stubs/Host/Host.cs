@@ -3,8 +3,9 @@
 // moving test pattern through the program's encoder), an Opus audio track (AudioLoopback, else a tone)
 // and the data channels input, control, file and still, and serves the controller on them as a host does.
 // Run: mono Host.exe <broker url> <room id> <password> <upload folder> <file to offer>
-// A line typed on stdin goes to the controller as chat, "/clip TEXT" as clipboard text; what the
-// controller sends is printed on stdout.
+// A line typed on stdin goes to the controller as chat, "/clip TEXT" as clipboard text, "/files PATH
+// [PATH...]" as copied files; what the controller sends is printed on stdout.
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -59,6 +60,7 @@ for (string? line; (line = Console.ReadLine()) != null;)
 {
     HostPeer.Typed.Restart();
     if (peer == null) Console.WriteLine("no controller connected");
+    else if (line.StartsWith("/files ")) peer.SendFiles(line.Substring(7).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
     else peer.Send(line.StartsWith("/clip ") ? new { t = "clip", text = line.Substring(6) } : new { t = "chat", text = line });
 }
 await Task.Delay(-1);   // stdin closed: keep serving
@@ -123,6 +125,18 @@ sealed class HostPeer
     {
         if (_control.readyState == RTCDataChannelState.open) _control.send(JsonSerializer.Serialize(m));
         else Console.WriteLine("no controller connected");
+    }
+
+    /// Copied files to the controller, as RemoteViewSession.SendClipboardFiles sends them to a host.
+    public void SendFiles(string[] paths)
+    {
+        var selection = new StringCollection();
+        selection.AddRange(paths);
+        var items = ClipFiles.Enumerate(selection, out long total, 2147483648L, 2000);
+        if (items == null) { Console.WriteLine("files: over the caps"); return; }
+        if (items.Count == 0) { Console.WriteLine("files: nothing found"); return; }
+        Task.Run(() => ClipFiles.Send(items, total, false, "controller", Send, (b, o, n) => _file.send(b, o, n),
+            () => (long)_file.bufferedAmount, () => _file.readyState == RTCDataChannelState.open, Console.WriteLine));
     }
 
     void Start()
