@@ -4,8 +4,10 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// Runs `DALRIVIO.exe --service` under the service control manager stand-in (libscm.so beside it),
-// in a temp folder that gets its service.log; its agents open their windows on the test's display.
+namespace Tests;
+
+/// Runs `DALRIVIO.exe --service` under the service control manager stand-in (libscm.so beside it),
+/// in a temp folder that gets its service.log; its agents open their windows on the test's display.
 public class ServiceTests
 {
     [DllImport("libc")]
