@@ -59,9 +59,11 @@ public class ServiceTests
         throw new TimeoutException("no agent launched after " + after);
     }
 
+    // A killed agent whose parent, the service, exited first stays a zombie until init reaps it,
+    // and some inits never do: a zombie counts as ended.
     static bool Alive(int pid)
     {
         if (pid == 0) return false;
-        try { return !Process.GetProcessById(pid).HasExited; } catch { return false; }
+        try { return !File.ReadAllText($"/proc/{pid}/stat").Split(')').Last().TrimStart().StartsWith("Z"); } catch { return false; }
     }
 }

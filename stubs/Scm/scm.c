@@ -51,6 +51,9 @@ static char *utf8(const wchar *s)
 
 static struct { char *name; handler_ex handler; void *context; uint32_t accepted; } service;
 static int signals[2];
+// Held while a control is handled. Windows handles controls on the dispatcher's thread, so
+// StartServiceCtrlDispatcher never returns in the middle of a handler.
+static pthread_mutex_t handling = PTHREAD_MUTEX_INITIALIZER;
 uint32_t WTSGetActiveConsoleSessionId(void);
 
 int StartServiceCtrlDispatcher(const table_entry *table)
@@ -58,6 +61,7 @@ int StartServiceCtrlDispatcher(const table_entry *table)
     if (!table || !table[0].main) { errno = ERROR_INVALID_PARAMETER; return 0; }
     wchar *argv[] = { (wchar *)table[0].name, NULL };
     table[0].main(1, argv);
+    pthread_mutex_lock(&handling);
     return 1;
 }
 
@@ -78,8 +82,10 @@ static void *controls(void *arg)
         uint32_t control = sig == SIGHUP ? 0x0E : 0x01, accept = sig == SIGHUP ? 0x80 : 0x01;
         if (!(service.accepted & accept)) { fprintf(stderr, "scm: %s does not accept control %u\n", service.name, control); continue; }
         fprintf(stderr, "scm: %s control %u\n", service.name, control);
+        pthread_mutex_lock(&handling);
         if (control == 0x0E) service.handler(control, 5 /* WTS_SESSION_LOGON */, session, service.context);
         else service.handler(control, 0, NULL, service.context);
+        pthread_mutex_unlock(&handling);
     }
     return NULL;
 }
