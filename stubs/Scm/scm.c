@@ -51,17 +51,36 @@ static char *utf8(const wchar *s)
 
 static struct { char *name; handler_ex handler; void *context; uint32_t accepted; } service;
 static int signals[2];
-// Held while a control is handled. Windows handles controls on the dispatcher's thread, so
-// StartServiceCtrlDispatcher never returns in the middle of a handler.
-static pthread_mutex_t handling = PTHREAD_MUTEX_INITIALIZER;
 uint32_t WTSGetActiveConsoleSessionId(void);
 
+// ServiceMain runs on a thread of its own; a zero byte on the pipe tells the dispatcher it returned.
+static void *service_main(void *entry)
+{
+    static wchar *argv[2];
+    argv[0] = (wchar *)((const table_entry *)entry)->name;
+    ((const table_entry *)entry)->main(1, argv);
+    unsigned char done = 0;
+    if (write(signals[1], &done, 1) < 0) { }
+    return NULL;
+}
+
+// As on Windows, the calling thread delivers the controls that the signals stand for until
+// ServiceMain has returned, so the process never ends in the middle of a handler.
 int StartServiceCtrlDispatcher(const table_entry *table)
 {
     if (!table || !table[0].main) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    wchar *argv[] = { (wchar *)table[0].name, NULL };
-    table[0].main(1, argv);
-    pthread_mutex_lock(&handling);
+    pthread_t t;
+    if (pipe2(signals, O_CLOEXEC) || pthread_create(&t, NULL, service_main, (void *)table)) return 0;
+    unsigned char sig;
+    while (read(signals[0], &sig, 1) == 1 && sig) {
+        uint32_t session[2] = { sizeof session, WTSGetActiveConsoleSessionId() }; // WTSSESSION_NOTIFICATION
+        uint32_t control = sig == SIGHUP ? 0x0E : 0x01, accept = sig == SIGHUP ? 0x80 : 0x01;
+        if (!(service.accepted & accept)) { fprintf(stderr, "scm: %s does not accept control %u\n", service.name, control); continue; }
+        fprintf(stderr, "scm: %s control %u\n", service.name, control);
+        if (control == 0x0E) service.handler(control, 5 /* WTS_SESSION_LOGON */, session, service.context);
+        else service.handler(control, 0, NULL, service.context);
+    }
+    pthread_join(t, NULL);
     return 1;
 }
 
@@ -73,32 +92,12 @@ static void on_signal(int sig)
     errno = e;
 }
 
-// Delivers the controls that the signals stand for, as the SCM's own thread does.
-static void *controls(void *arg)
-{
-    unsigned char sig;
-    while (read(signals[0], &sig, 1) == 1) {
-        uint32_t session[2] = { sizeof session, WTSGetActiveConsoleSessionId() }; // WTSSESSION_NOTIFICATION
-        uint32_t control = sig == SIGHUP ? 0x0E : 0x01, accept = sig == SIGHUP ? 0x80 : 0x01;
-        if (!(service.accepted & accept)) { fprintf(stderr, "scm: %s does not accept control %u\n", service.name, control); continue; }
-        fprintf(stderr, "scm: %s control %u\n", service.name, control);
-        pthread_mutex_lock(&handling);
-        if (control == 0x0E) service.handler(control, 5 /* WTS_SESSION_LOGON */, session, service.context);
-        else service.handler(control, 0, NULL, service.context);
-        pthread_mutex_unlock(&handling);
-    }
-    return NULL;
-}
-
 void *RegisterServiceCtrlHandlerEx(const wchar *name, handler_ex handler, void *context)
 {
     if (!name || !handler) { errno = ERROR_INVALID_PARAMETER; return NULL; }
     service.name = utf8(name);
     service.handler = handler;
     service.context = context;
-    pthread_t t;
-    if (pipe2(signals, O_CLOEXEC) || pthread_create(&t, NULL, controls, NULL)) return NULL;
-    pthread_detach(t);
     struct sigaction sa = { .sa_handler = on_signal, .sa_flags = SA_RESTART };
     sigaction(SIGTERM, &sa, NULL);
     sigaction(SIGINT, &sa, NULL);
