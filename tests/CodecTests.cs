@@ -20,6 +20,7 @@ public class CodecTests
         Assert.Equal((W, H), (w, h));
         int o = (H / 2 * W + W / 2) * 3;
         Assert.InRange(bgr[o], 200, 240); Assert.InRange(bgr[o + 1], 70, 110); Assert.InRange(bgr[o + 2], 20, 60);
+        enc.Dispose(); dec.Dispose();   // and once more by using: a second Dispose frees nothing twice
     }
 
     [Fact]

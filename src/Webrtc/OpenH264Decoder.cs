@@ -29,8 +29,8 @@ internal sealed class OpenH264Decoder : IVideoDecoder
     private nint _dec;
     private readonly UninitFn _uninit;
     private readonly DecodeNoDelayFn _decode;
-    private readonly nint _ppDst;   // 3 * IntPtr out: dst[3] channel pointers
-    private readonly nint _bufInfo; // SBufferInfo
+    private nint _ppDst;   // 3 * IntPtr out: dst[3] channel pointers
+    private nint _bufInfo; // SBufferInfo
     private byte[] _bgr = Array.Empty<byte>();
 
     public OpenH264Decoder()
@@ -144,7 +144,7 @@ internal sealed class OpenH264Decoder : IVideoDecoder
         try { if (_dec != nint.Zero) _uninit(_dec); } catch { }
         try { if (_dec != nint.Zero) WelsDestroyDecoder(_dec); } catch { }
         _dec = nint.Zero;
-        if (_ppDst != nint.Zero) Marshal.FreeHGlobal(_ppDst);
-        if (_bufInfo != nint.Zero) Marshal.FreeHGlobal(_bufInfo);
+        if (_ppDst != nint.Zero) { Marshal.FreeHGlobal(_ppDst); _ppDst = nint.Zero; }
+        if (_bufInfo != nint.Zero) { Marshal.FreeHGlobal(_bufInfo); _bufInfo = nint.Zero; }
     }
 }

@@ -155,7 +155,7 @@ internal sealed class OpenH264Encoder : IVideoEncoder
     private readonly EncodeFn _encode;
     private readonly ForceIntraFn _forceIntra;
     private readonly SetOptionFn _setOption;
-    private readonly nint _bsInfo;
+    private nint _bsInfo;
     private readonly int _w, _h, _fps;
     private readonly int _keyEvery;
     private long _frame;
@@ -304,7 +304,7 @@ internal sealed class OpenH264Encoder : IVideoEncoder
         var enc = _enc;
         _enc = nint.Zero;
         if (enc != nint.Zero) { try { _uninit(enc); } catch { } try { WelsDestroySVCEncoder(enc); } catch { } }
-        if (_bsInfo != nint.Zero) Marshal.FreeHGlobal(_bsInfo);
+        if (_bsInfo != nint.Zero) { Marshal.FreeHGlobal(_bsInfo); _bsInfo = nint.Zero; }
     }
 
     /// <summary>
