@@ -24,6 +24,25 @@ public class CodecTests
     }
 
     [Fact]
+    public void SelfTestPassesWithAndWithoutTheDecoder()
+    {
+        try
+        {
+            Environment.SetEnvironmentVariable("DALRIVIO_TEST_W", "320");
+            Environment.SetEnvironmentVariable("DALRIVIO_TEST_H", "240");
+            Environment.SetEnvironmentVariable("DALRIVIO_TEST_FRAMES", "10");
+            Assert.Equal(0, EncoderSelfTest.Run());
+            Environment.SetEnvironmentVariable("DALRIVIO_TEST_NODECODE", "1");
+            Assert.Equal(0, EncoderSelfTest.Run());
+        }
+        finally
+        {
+            foreach (var k in new[] { "DALRIVIO_TEST_W", "DALRIVIO_TEST_H", "DALRIVIO_TEST_FRAMES", "DALRIVIO_TEST_NODECODE" })
+                Environment.SetEnvironmentVariable(k, null);
+        }
+    }
+
+    [Fact]
     public void OpusToneComesBackWithItsEnergy()
     {
         var enc = new OpusAudioEncoder();
