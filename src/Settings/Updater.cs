@@ -52,6 +52,13 @@ public static class Updater
         }
     }
 
+    /// <summary>
+    /// Dotted versions compare number by number, so "1.10.0" is newer than "1.9.0"; anything else
+    /// compares as ordinal text.
+    /// </summary>
+    static int CompareVersions(string a, string b)
+        => Version.TryParse(a, out var x) && Version.TryParse(b, out var y) ? x.CompareTo(y) : string.CompareOrdinal(a, b);
+
     public static async Task<string?> CheckAsync()
     {
         try
@@ -59,9 +66,9 @@ public static class Updater
             // The changing cb value keeps caches from serving a stale version.txt.
             string latest = (await Http.GetStringAsync(Base + "version.txt?cb=" + Environment.TickCount)).Trim();
             if (string.IsNullOrWhiteSpace(latest)) return null;
-            // This is an ordinal string comparison, so latest is returned only when it sorts after
-            // Current. An equal value, an empty reply or any failure all mean "no update".
-            return string.CompareOrdinal(latest, Current) > 0 ? latest : null;
+            // latest is returned only when it is newer than Current. An equal value, an empty reply
+            // or any failure all mean "no update".
+            return CompareVersions(latest, Current) > 0 ? latest : null;
         }
         catch
         {
@@ -143,8 +150,8 @@ public static class Updater
                 // same form.
                 string fileVer = (FileVersionInfo.GetVersionInfo(newPath).ProductVersion ?? "").Split('+')[0].Trim();
                 // A blank version on either side skips the comparison. Otherwise the download must
-                // sort strictly after Current.
-                if (!string.IsNullOrWhiteSpace(fileVer) && !string.IsNullOrWhiteSpace(Current) && string.CompareOrdinal(fileVer, Current) <= 0)
+                // be strictly newer than Current.
+                if (!string.IsNullOrWhiteSpace(fileVer) && !string.IsNullOrWhiteSpace(Current) && CompareVersions(fileVer, Current) <= 0)
                 {
                     Log("ABORT: anti-rollback — downloaded " + fileVer + " not newer than current " + Current);
                     TryDelete(newPath);
@@ -170,15 +177,16 @@ public static class Updater
             if (svc)
             {
                 string installedExe = AutoStart.InstalledExe;
-                // Order matters: stop the service, poll until STOPPED, force-kill any DALRIVIO.exe
-                // still holding the file, and only then move. Starting the service before the move
-                // would relaunch the old binary.
+                // Order matters: stop the service, poll until STOPPED (at most 30 times), force-kill
+                // any DALRIVIO.exe still holding the file, and only then move. Starting the service
+                // before the move would relaunch the old binary.
                 script =
                 "@echo off\r\n"
                 + $"echo %date% %time% helper start pid={ourPid} (service)>>\"{log}\"\r\n"
                 + $"sc stop {svcName} >>\"{log}\" 2>&1\r\n"
+                + "set n=0\r\n"
                 + ":waitstop\r\n"
-                + $"sc query {svcName} | find \"STOPPED\" >nul\r\nif errorlevel 1 (timeout /t 1 /nobreak >nul & goto waitstop)\r\n"
+                + $"sc query {svcName} | find \"STOPPED\" >nul\r\nif errorlevel 1 if %n% lss 30 (set /a n+=1 & timeout /t 1 /nobreak >nul & goto waitstop)\r\n"
                 + "taskkill /im DALRIVIO.exe /f >nul 2>&1\r\n"
                 + "timeout /t 2 /nobreak >nul\r\n"
                 + "echo %date% %time% swapping>>\"" + log + "\"\r\n"
