@@ -41,6 +41,13 @@ public class ClipboardTests
             Clipboard.SetFileDropList(files);
             Update();
             Assert.Single(drops);
+
+            Clipboard.SetText("remote text");   // the same text again, after files: a change
+            Update();
+            Assert.Equal(new[] { "local text", "remote text" }, texts);
+            Clipboard.SetFileDropList(files);
+            Update();
+            Assert.Equal(2, drops.Count);
             foreach (var f in files) File.Delete(f);
             return 0;
         });

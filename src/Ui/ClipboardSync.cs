@@ -69,6 +69,7 @@ public sealed class ClipboardSync : NativeWindow, IDisposable
                     {
                         var files = Clipboard.GetFileDropList();
                         var sig = HostAgent.Webrtc.ClipFiles.Signature(files.Cast<string>());
+                        _last = "";   // the text is gone, so copying it again is a change
                         // An empty list or the same signature as last time is not re-sent.
                         // _lastFiles is also set by NoteFilesSet for locally written drops.
                         if (files.Count > 0 && sig != _lastFiles)
@@ -82,6 +83,7 @@ public sealed class ClipboardSync : NativeWindow, IDisposable
                     else if (Clipboard.ContainsText())
                     {
                         var t = Clipboard.GetText();
+                        _lastFiles = "";   // the files are gone, so copying them again is a change
                         // Empty text and text equal to the last sent or applied value are never
                         // forwarded.
                         if (t.Length > 0 && t != _last)
