@@ -14,30 +14,39 @@ public class ServiceTests
     static extern int kill(int pid, int sig);
 
     [Fact]
-    public void AgentIsRelaunchedAfterItDiesAndTheStopEndsBoth()
+    public void AgentIsRelaunchedAfterItDiesAndOnALogonNotALockAndTheStopEndsBoth()
     {
         string dir = Path.Combine(Path.GetTempPath(), "svc-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         string log = Path.Combine(dir, @"C:\ProgramData\DALRIVIO\service.log");
         var svc = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "DALRIVIO.exe")}\" --service")
         { UseShellExecute = false, WorkingDirectory = dir })!;
-        int first = 0, second = 0;
+        int first = 0, second = 0, third = 0;
         try
         {
             first = WaitForAgent(log, 0);
             Process.GetProcessById(first).Kill();
             second = WaitForAgent(log, first);
 
+            Assert.Equal(0, kill(svc.Id, 10)); // SIGUSR1: a lock, which leaves the agent running
+            var sw = Stopwatch.StartNew();
+            while (!File.ReadAllText(log).Contains("(event=7)") && sw.ElapsedMilliseconds < 10000) Thread.Sleep(100);
+            Assert.Equal(0, kill(svc.Id, 1));  // SIGHUP: a logon, handled after the lock, relaunches it
+            third = WaitForAgent(log, second);
+            string text = File.ReadAllText(log);
+            int logon = text.IndexOf("(event=5)");
+            Assert.True(logon >= 0 && text.IndexOf($"launched agent pid={third} ") > logon, "the lock relaunched the agent");
+
             Assert.Equal(0, kill(svc.Id, 15)); // SIGTERM: the stand-in's stop
             Assert.True(svc.WaitForExit(10000), "the service did not exit");
             Assert.Contains("service stopping", File.ReadAllText(log));
-            var sw = Stopwatch.StartNew();
-            while (Alive(second) && sw.ElapsedMilliseconds < 5000) Thread.Sleep(100);
-            Assert.False(Alive(second), "the agent outlived the service");
+            sw.Restart();
+            while (Alive(third) && sw.ElapsedMilliseconds < 5000) Thread.Sleep(100);
+            Assert.False(Alive(third), "the agent outlived the service");
         }
         finally
         {
-            foreach (int pid in new[] { svc.HasExited ? 0 : svc.Id, first, second })
+            foreach (int pid in new[] { svc.HasExited ? 0 : svc.Id, first, second, third })
                 if (Alive(pid)) Process.GetProcessById(pid).Kill();
             Directory.Delete(dir, true);
         }

@@ -1,6 +1,6 @@
 // DALRIVIO remote-support service: runs as LocalSystem at boot (no login needed) and supervises the
 // agent (`DALRIVIO.exe --agent`) in the active console session. Restarts the agent if it dies and
-// relaunches it on user login/logoff (session change).
+// relaunches it on user login/logoff and on a switch of the console session (session change).
 namespace HostAgent.Service;
 
 using System.Diagnostics;
@@ -111,7 +111,7 @@ internal static class DALRIVIOService
             {
                 // A PID that no longer exists makes GetProcessById throw, which falls through to
                 // clear it and relaunch.
-                try { var p = Process.GetProcessById(_agentPid); if (!p.HasExited) return; } catch { }
+                try { using var p = Process.GetProcessById(_agentPid); if (!p.HasExited) return; } catch { }
                 _agentPid = 0;
             }
             int pid; string err;
@@ -140,6 +140,8 @@ internal static class DALRIVIOService
                 break;
             case SERVICE_CONTROL_SESSIONCHANGE:
                 Log($"session change (event={eventType}); re-evaluating agent");
+                // A lock, an unlock or a remote connection leaves the agent and its sessions alone.
+                if (eventType != WTS_CONSOLE_CONNECT && eventType != WTS_SESSION_LOGON && eventType != WTS_SESSION_LOGOFF) break;
                 // The old agent is killed so the relaunch lands in whichever console session is
                 // now active.
                 lock (_agentLock)
@@ -227,6 +229,9 @@ internal static class DALRIVIOService
     const int SERVICE_CONTROL_SHUTDOWN = 0x00000005;
     const int SERVICE_CONTROL_INTERROGATE = 0x00000004;
     const int SERVICE_CONTROL_SESSIONCHANGE = 0x0000000E;
+    const int WTS_CONSOLE_CONNECT = 0x1;
+    const int WTS_SESSION_LOGON = 0x5;
+    const int WTS_SESSION_LOGOFF = 0x6;
 
     static int _agentPid;
     static readonly object _agentLock = new();

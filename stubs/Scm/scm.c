@@ -3,8 +3,9 @@
 // CreateProcessAsUser; kernel32 WTSGetActiveConsoleSessionId, CloseHandle; wtsapi32
 // WTSQueryUserToken; userenv CreateEnvironmentBlock, DestroyEnvironmentBlock. Mono binds them to
 // libscm.so through <dllmap> in App.config. SIGTERM or SIGINT sends the service a stop, SIGHUP a
-// session change; each status the service reports is a line on stderr. The console session is
-// the X display of $DISPLAY, its user the owner of that display's socket.
+// session change for a logon and SIGUSR1 one for a lock; each status the service reports is a
+// line on stderr. The console session is the X display of $DISPLAY, its user the owner of that
+// display's socket.
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -74,10 +75,10 @@ int StartServiceCtrlDispatcher(const table_entry *table)
     unsigned char sig;
     while (read(signals[0], &sig, 1) == 1 && sig) {
         uint32_t session[2] = { sizeof session, WTSGetActiveConsoleSessionId() }; // WTSSESSION_NOTIFICATION
-        uint32_t control = sig == SIGHUP ? 0x0E : 0x01, accept = sig == SIGHUP ? 0x80 : 0x01;
+        uint32_t control = sig == SIGTERM || sig == SIGINT ? 0x01 : 0x0E, accept = control == 0x01 ? 0x01 : 0x80;
         if (!(service.accepted & accept)) { fprintf(stderr, "scm: %s does not accept control %u\n", service.name, control); continue; }
         fprintf(stderr, "scm: %s control %u\n", service.name, control);
-        if (control == 0x0E) service.handler(control, 5 /* WTS_SESSION_LOGON */, session, service.context);
+        if (control == 0x0E) service.handler(control, sig == SIGHUP ? 5 /* WTS_SESSION_LOGON */ : 7 /* WTS_SESSION_LOCK */, session, service.context);
         else service.handler(control, 0, NULL, service.context);
     }
     pthread_join(t, NULL);
@@ -102,6 +103,7 @@ void *RegisterServiceCtrlHandlerEx(const wchar *name, handler_ex handler, void *
     sigaction(SIGTERM, &sa, NULL);
     sigaction(SIGINT, &sa, NULL);
     sigaction(SIGHUP, &sa, NULL);
+    sigaction(SIGUSR1, &sa, NULL);
     return &service;
 }
 
