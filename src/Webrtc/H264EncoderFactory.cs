@@ -41,7 +41,11 @@ internal static class H264EncoderFactory
                 try { return act.GetString(Mfg.MFT_FRIENDLY_NAME); }
                 catch { return "GPU"; }
             }
-            finally { System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pActivate); }
+            finally
+            {
+                for (int i = 1; i < count; i++) System.Runtime.InteropServices.Marshal.Release(System.Runtime.InteropServices.Marshal.ReadIntPtr(pActivate, i * IntPtr.Size));
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pActivate);
+            }
         }
         catch { return null; }
     }

@@ -168,7 +168,8 @@ sealed class MfH264Encoder : IVideoEncoder, IDisposable
         MediaFactory.MFTEnumEx(Mfg.VideoEncoderCategory, (uint)(Mfg.ENUM_SYNCMFT | Mfg.ENUM_LOCALMFT | Mfg.ENUM_SORTANDFILTER), null, info,
             out nint actsPtr, out uint n);
         if (n == 0) throw new InvalidOperationException("No H.264 encoder MFT.");
-        _t = new IMFActivate(Marshal.ReadIntPtr(actsPtr)).ActivateObject<IMFTransform>();
+        using (var act = new IMFActivate(Marshal.ReadIntPtr(actsPtr))) _t = act.ActivateObject<IMFTransform>();
+        for (int i = 1; i < n; i++) Marshal.Release(Marshal.ReadIntPtr(actsPtr, i * IntPtr.Size));
         Marshal.FreeCoTaskMem(actsPtr);
         try { _t.Attributes?.Set(Mfg.MF_LOW_LATENCY, true); } catch { }
         var outT = MediaFactory.MFCreateMediaType();
@@ -295,7 +296,8 @@ sealed class MfH264Decoder : IVideoDecoder, IDisposable
         MediaFactory.MFTEnumEx(Mfg.VideoDecoderCategory, (uint)(Mfg.ENUM_SYNCMFT | Mfg.ENUM_LOCALMFT | Mfg.ENUM_SORTANDFILTER), info, null,
             out nint a, out uint n);
         if (n == 0) throw new InvalidOperationException("No H.264 decoder MFT.");
-        _t = new IMFActivate(Marshal.ReadIntPtr(a)).ActivateObject<IMFTransform>();
+        using (var act = new IMFActivate(Marshal.ReadIntPtr(a))) _t = act.ActivateObject<IMFTransform>();
+        for (int i = 1; i < n; i++) Marshal.Release(Marshal.ReadIntPtr(a, i * IntPtr.Size));
         Marshal.FreeCoTaskMem(a);
         try { _t.Attributes?.Set(Mfg.MF_LOW_LATENCY, true); } catch { }
         var inT = MediaFactory.MFCreateMediaType();

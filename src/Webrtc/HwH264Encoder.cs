@@ -9,7 +9,7 @@ namespace HostAgent.Webrtc;
 
 /// GPU H.264 encoder through the Windows Media Foundation hardware (async) MFT, so the GPU's video
 /// engine does the work instead of the CPU. The constructor throws when the MFT can't be created
-/// or configured; the caller then falls back.
+/// or configured, after releasing what it had created; the caller then falls back.
 ///
 /// Each BGRA frame is converted to NV12 (Yuv.BgraToNv12) and copied into the MFT's input buffer;
 /// output NALs are copied out of the MFT's buffer into a reused scratch array.
@@ -65,7 +65,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
 
         var info = new RegisterTypeInfo { GuidMajorType = Mfg.MajorVideo, GuidSubtype = Mfg.H264 };
         // MFTEnumEx allocates the activate array with CoTaskMem. Only its first entry is ever
-        // used, here and in H264EncoderFactory.HardwareEncoderName.
+        // used, here and in H264EncoderFactory.HardwareEncoderName; the others are released.
         MediaFactory.MFTEnumEx(Mfg.VideoEncoderCategory, MftEnumFlags,
             null, info, out var pActivate, out uint count);
         if (count == 0) throw new InvalidOperationException("No hardware H.264 encoder MFT.");
@@ -81,6 +81,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
         finally
         {
             try { act?.Dispose(); } catch { }
+            for (int i = 1; i < count; i++) Marshal.Release(Marshal.ReadIntPtr(pActivate, i * IntPtr.Size));
             // The array is freed even when activation throws, so the constructor leaks nothing on
             // that failure.
             Marshal.FreeCoTaskMem(pActivate);
@@ -116,7 +117,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
         // An encoder MFT needs its output type before its input type. The d3dmgr tag in the
         // message shows which input path was taken.
         try { _t.SetOutputType(0, mt, 0); }
-        catch (Exception e) { throw new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetOutputType: {e.Message}", e); }
+        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetOutputType: {e.Message}", e); Dispose(); throw fail; }
 
         // NV12 input: let the MFT pick a compatible available type when on the device manager path
         // (derived from our set output type); otherwise spell it out.
@@ -143,7 +144,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
                 _t.SetInputType(0, inT, 0);
             }
         }
-        catch (Exception e) { throw new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetInputType: {e.Message}", e); }
+        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetInputType: {e.Message}", e); Dispose(); throw fail; }
 
         var outInfo = _t.GetOutputStreamInfo(0);
         // When the MFT allocates its own output samples, Drain passes no sample and releases each
@@ -158,7 +159,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
             _t.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
             _t.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         }
-        catch (Exception e) { throw new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] BeginStreaming: {e.Message}", e); }
+        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] BeginStreaming: {e.Message}", e); Dispose(); throw fail; }
 
         // ICodecAPI gives runtime bitrate and keyframe control; DALRIVIO_HW_NO_CODECAPI=1 leaves it unbound.
         if (System.Environment.GetEnvironmentVariable("DALRIVIO_HW_NO_CODECAPI") != "1")
