@@ -37,7 +37,14 @@ public sealed class ChatView : Panel
         _flow.Resize += (_, _) => Reflow();
     }
 
-    public void Clear() => _flow.Controls.Clear();
+    public void Clear()
+    {
+        // The removed rows are disposed, and with them their bubbles and fonts.
+        var rows = new Control[_flow.Controls.Count];
+        _flow.Controls.CopyTo(rows, 0);
+        _flow.Controls.Clear();
+        foreach (var row in rows) row.Dispose();
+    }
 
     public void Add(string text, Kind kind)
     {
@@ -75,6 +82,7 @@ public sealed class ChatView : Panel
             Padding = new Padding(9, 6, 9, 6),
             TextAlign = kind == Kind.Sys ? ContentAlignment.MiddleCenter : ContentAlignment.TopLeft,
         };
+        bubble.Disposed += (_, _) => font.Dispose();   // a Label does not dispose its Font
         // System lines keep square corners. RoundCorners reads the current size, so it must run
         // after Size is set.
         if (kind is not Kind.Sys) RoundCorners(bubble);
@@ -128,7 +136,7 @@ public sealed class ChatView : Panel
 
     static void RoundCorners(Control c)
     {
-        var path = new GraphicsPath();
+        using var path = new GraphicsPath();
         int w = c.Width, h = c.Height;
         path.AddArc(0, 0, 10, 10, 180, 90);
         path.AddArc(w - 10, 0, 10, 10, 270, 90);
