@@ -1,6 +1,3 @@
-using SIPSorceryMedia.Abstractions;
-using HostAgent.Webrtc;
-
 namespace HostAgent.Webrtc;
 
 /// Diagnostic mode (`DALRIVIO.exe --encoder-selftest`): bring the encoder up on the production code
@@ -72,11 +69,10 @@ internal static class EncoderSelfTest
 
             using var dec = H264DecoderFactory.Create(null);
 
-            int anFrames = 0, decW = 0, decH = 0;
+            int decFrames = 0, decW = 0, decH = 0;
             long encBytes = 0;
             int encErr = 0; string? firstEncErr = null;
-            int pr = -1, pg = -1, pb = -1;   // last resolvable decoded pixel at the centre square
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            int pb = -1, pg = -1, pr = -1;   // last resolvable decoded pixel at the centre square
             double encMs = 0;
             for (int i = 0; i < frames; i++)
             {
@@ -102,21 +98,20 @@ internal static class EncoderSelfTest
                 // size and nothing is fed to the decoder.
                 if (Environment.GetEnvironmentVariable("DALRIVIO_TEST_NODECODE") == "1")
                 {
-                    anFrames++; decW = W; decH = H; continue;
+                    decFrames++; decW = W; decH = H; continue;
                 }
-                foreach (var (rw, rh, rgb) in dec.Decode(au))
+                foreach (var (rw, rh, bgr) in dec.Decode(au))
                 {
-                    anFrames++; decW = rw; decH = rh;
+                    decFrames++; decW = rw; decH = rh;
                     // Decoded pixels are 3 bytes each. At 1280x720 the centre offset is (360*1280
                     // + 640)*3 = 1,384,320.
                     int o = (cy * rw + cx) * 3;
                     // Only the last decoded frame's centre is kept. Frames smaller than expected
                     // leave the previous values.
-                    if (o + 2 < rgb.Length) { pr = rgb[o]; pg = rgb[o + 1]; pb = rgb[o + 2]; }
+                    if (o + 2 < bgr.Length) { pb = bgr[o]; pg = bgr[o + 1]; pr = bgr[o + 2]; }
                 }
                 Thread.Sleep(20); // let any async decoder MFT earlier-AU output surface
             }
-            sw.Stop();
 
             // Dynamic controls — bitrate cut + forced IDR.
             bool brOk = false;
@@ -141,20 +136,20 @@ internal static class EncoderSelfTest
 
             Log($"encoder      : {enc.Name}");
             Log($"fed          : {frames} frames @ {W}x{H}");
-            Log($"decoded      : {anFrames} frames @ {decW}x{decH}");
+            Log($"decoded      : {decFrames} frames @ {decW}x{decH}");
             Log($"encoded bytes: {encBytes} ({encBytes / Math.Max(1, frames)} avg/frame)");
             Log($"encode errors: {encErr} (dropped frames){(firstEncErr is null ? "" : " — first: " + firstEncErr)}");
             // Math.Max avoids dividing by zero when every frame failed.
             Log($"encode time  : {encMs / Math.Max(1, frames - encErr):F2} ms/frame");
-            Log($"centre pixel : decoded B={pr} G={pg} R={pb}  (expected ~B={cB} G={cG} R={cR})");
+            Log($"centre pixel : decoded B={pb} G={pg} R={pr}  (expected ~B={cB} G={cG} R={cR})");
             Log($"dynamic ctrl : SetBitrate(2Mbps)={brOk}  ForceKeyFrame+encode={fkStatus}");
 
             bool dimsOk = decW == W && decH == H;
             // For example, 90 frames with 2 encode errors need at least 83 decoded.
-            bool framesOk = anFrames >= frames - encErr - 5; // async MFTs can hold a couple of later AUs
-            // pr >= 0 means some centre pixel was read; each channel may differ by up to 59. In
+            bool framesOk = decFrames >= frames - encErr - 5; // async MFTs can hold a couple of later AUs
+            // pb >= 0 means some centre pixel was read; each channel may differ by up to 59. In
             // NODECODE mode no pixel is read, so the check is passed.
-            bool colourOk = Environment.GetEnvironmentVariable("DALRIVIO_TEST_NODECODE") == "1" || pr >= 0 && Math.Abs(pr - cB) < 60 && Math.Abs(pg - cG) < 60 && Math.Abs(pb - cR) < 60;
+            bool colourOk = Environment.GetEnvironmentVariable("DALRIVIO_TEST_NODECODE") == "1" || pb >= 0 && Math.Abs(pb - cB) < 60 && Math.Abs(pg - cG) < 60 && Math.Abs(pr - cR) < 60;
             bool pass = dimsOk && framesOk && colourOk;
 
             Log($"checks       : dims={dimsOk} frames={framesOk} colour={colourOk}");

@@ -110,9 +110,9 @@ static class Yuv
     // NV12 → BGR bytes (BT.601), 3 bytes per pixel. Used by the decoder output path.
     public static unsafe byte[] Nv12ToBgr(byte[] nv12, int w, int h)
     {
-        var bgra = new byte[w * h * 3];
+        var bgr = new byte[w * h * 3];
         var sh = GCHandle.Alloc(nv12, GCHandleType.Pinned);
-        var dh = GCHandle.Alloc(bgra, GCHandleType.Pinned);
+        var dh = GCHandle.Alloc(bgr, GCHandleType.Pinned);
         try
         {
             byte* src = (byte*)sh.AddrOfPinnedObject();
@@ -137,7 +137,7 @@ static class Yuv
             });
         }
         finally { sh.Free(); dh.Free(); }
-        return bgra;
+        return bgr;
     }
     static byte Clamp(int v) => (byte)(v < 0 ? 0 : v > 255 ? 255 : v);
 }
@@ -294,11 +294,11 @@ sealed class MfH264Decoder : IVideoDecoder, IDisposable
         Mfg.EnsureStarted();
         var info = new RegisterTypeInfo { GuidMajorType = Mfg.MajorVideo, GuidSubtype = Mfg.H264 };
         MediaFactory.MFTEnumEx(Mfg.VideoDecoderCategory, (uint)(Mfg.ENUM_SYNCMFT | Mfg.ENUM_LOCALMFT | Mfg.ENUM_SORTANDFILTER), info, null,
-            out nint a, out uint n);
+            out nint actsPtr, out uint n);
         if (n == 0) throw new InvalidOperationException("No H.264 decoder MFT.");
-        using (var act = new IMFActivate(Marshal.ReadIntPtr(a))) _t = act.ActivateObject<IMFTransform>();
-        for (int i = 1; i < n; i++) Marshal.Release(Marshal.ReadIntPtr(a, i * IntPtr.Size));
-        Marshal.FreeCoTaskMem(a);
+        using (var act = new IMFActivate(Marshal.ReadIntPtr(actsPtr))) _t = act.ActivateObject<IMFTransform>();
+        for (int i = 1; i < n; i++) Marshal.Release(Marshal.ReadIntPtr(actsPtr, i * IntPtr.Size));
+        Marshal.FreeCoTaskMem(actsPtr);
         try { _t.Attributes?.Set(Mfg.MF_LOW_LATENCY, true); } catch { }
         var inT = MediaFactory.MFCreateMediaType();
         inT.Set(Mfg.MT_MAJOR, Mfg.MajorVideo); inT.Set(Mfg.MT_SUBTYPE, Mfg.H264);
@@ -345,14 +345,14 @@ sealed class MfH264Decoder : IVideoDecoder, IDisposable
                 }
                 break;
             }
-            var ms = (odb.Sample ?? sample).ConvertToContiguousBuffer();
-            ms.Lock(out nint o, out _, out int got);
+            var contiguous = (odb.Sample ?? sample).ConvertToContiguousBuffer();
+            contiguous.Lock(out nint o, out _, out int got);
             if (_nv12.Length < got) _nv12 = new byte[got];
-            Marshal.Copy(o, _nv12, 0, got); ms.Unlock();
+            Marshal.Copy(o, _nv12, 0, got); contiguous.Unlock();
             // Frames are skipped while the size is unknown or the output is shorter than one full
             // NV12 picture.
             if (_w > 0 && got >= _w * _h * 3 / 2) outs.Add((_w, _h, Yuv.Nv12ToBgr(_nv12, _w, _h)));
-            Mfg.Drop(ms);
+            Mfg.Drop(contiguous);
             // Release the sample object returned by ProcessOutput when it is not our own wrapper.
             if (odb.Sample != null && !ReferenceEquals(odb.Sample, sample)) Mfg.Drop(odb.Sample);
             Mfg.Drop(sample); Mfg.Drop(buf);

@@ -23,6 +23,6 @@ internal interface IVideoEncoder : IDisposable
 /// </summary>
 internal interface IVideoDecoder : IDisposable
 {
-    /// <summary>Decode one H.264 frame into zero or more BGRA frames with their size.</summary>
+    /// <summary>Decode one H.264 frame into zero or more BGR frames with their size.</summary>
     List<(int w, int h, byte[] bgr)> Decode(byte[] h264);
 }

@@ -39,10 +39,10 @@ internal sealed class OpenH264Decoder : IVideoDecoder
         RuntimeHelpers.RunClassConstructor(typeof(OpenH264Encoder).TypeHandle);
         if (WelsCreateDecoder(out _dec) != 0 || _dec == nint.Zero)
             throw new InvalidOperationException("WelsCreateDecoder failed");
-        var self = Marshal.ReadIntPtr(_dec);
-        var init = Marshal.GetDelegateForFunctionPointer<InitFn>(Marshal.ReadIntPtr(self, 0 * nint.Size));
-        _uninit = Marshal.GetDelegateForFunctionPointer<UninitFn>(Marshal.ReadIntPtr(self, 1 * nint.Size));
-        _decode = Marshal.GetDelegateForFunctionPointer<DecodeNoDelayFn>(Marshal.ReadIntPtr(self, 3 * nint.Size));
+        var vtbl = Marshal.ReadIntPtr(_dec);
+        var init = Marshal.GetDelegateForFunctionPointer<InitFn>(Marshal.ReadIntPtr(vtbl, 0 * nint.Size));
+        _uninit = Marshal.GetDelegateForFunctionPointer<UninitFn>(Marshal.ReadIntPtr(vtbl, 1 * nint.Size));
+        _decode = Marshal.GetDelegateForFunctionPointer<DecodeNoDelayFn>(Marshal.ReadIntPtr(vtbl, 3 * nint.Size));
 
         var param = Marshal.AllocHGlobal(32);
         try
@@ -122,12 +122,12 @@ internal sealed class OpenH264Decoder : IVideoDecoder
                     int c = ySrc[xx] - 16;
                     int cx = xx >> 1;
                     int d = uRow[cx] - 128, e = vRow[cx] - 128;
-                    int r = (298 * c + 516 * d + 128) >> 8;
+                    int b = (298 * c + 516 * d + 128) >> 8;
                     int g = (298 * c - 100 * d - 208 * e + 128) >> 8;
-                    int b = (298 * c + 409 * e + 128) >> 8;
-                    dstRow[0] = (byte)(r < 0 ? 0 : r > 255 ? 255 : r);
+                    int r = (298 * c + 409 * e + 128) >> 8;
+                    dstRow[0] = (byte)(b < 0 ? 0 : b > 255 ? 255 : b);
                     dstRow[1] = (byte)(g < 0 ? 0 : g > 255 ? 255 : g);
-                    dstRow[2] = (byte)(b < 0 ? 0 : b > 255 ? 255 : b);
+                    dstRow[2] = (byte)(r < 0 ? 0 : r > 255 ? 255 : r);
                     dstRow += 3;
                 }
             });

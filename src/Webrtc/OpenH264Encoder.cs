@@ -176,12 +176,12 @@ internal sealed class OpenH264Encoder : IVideoEncoder
             throw new InvalidOperationException("WelsCreateSVCEncoder failed");
         // The first pointer-sized word of the encoder object is its vtable. Slot n is read at n *
         // nint.Size.
-        var self = Marshal.ReadIntPtr(_enc);
-        _init = Marshal.GetDelegateForFunctionPointer<InitFn>(Marshal.ReadIntPtr(self, 0 * nint.Size));
-        _uninit = Marshal.GetDelegateForFunctionPointer<UninitFn>(Marshal.ReadIntPtr(self, 3 * nint.Size));
-        _encode = Marshal.GetDelegateForFunctionPointer<EncodeFn>(Marshal.ReadIntPtr(self, 4 * nint.Size));
-        _forceIntra = Marshal.GetDelegateForFunctionPointer<ForceIntraFn>(Marshal.ReadIntPtr(self, 6 * nint.Size));
-        _setOption = Marshal.GetDelegateForFunctionPointer<SetOptionFn>(Marshal.ReadIntPtr(self, 7 * nint.Size));
+        var vtbl = Marshal.ReadIntPtr(_enc);
+        _init = Marshal.GetDelegateForFunctionPointer<InitFn>(Marshal.ReadIntPtr(vtbl, 0 * nint.Size));
+        _uninit = Marshal.GetDelegateForFunctionPointer<UninitFn>(Marshal.ReadIntPtr(vtbl, 3 * nint.Size));
+        _encode = Marshal.GetDelegateForFunctionPointer<EncodeFn>(Marshal.ReadIntPtr(vtbl, 4 * nint.Size));
+        _forceIntra = Marshal.GetDelegateForFunctionPointer<ForceIntraFn>(Marshal.ReadIntPtr(vtbl, 6 * nint.Size));
+        _setOption = Marshal.GetDelegateForFunctionPointer<SetOptionFn>(Marshal.ReadIntPtr(vtbl, 7 * nint.Size));
 
         var p = new SEncParamBase
         {
