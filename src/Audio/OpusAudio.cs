@@ -40,7 +40,7 @@ public sealed class OpusAudioEncoder
 
 public sealed class OpusAudioDecoder
 {
-    private readonly OpusDecoder _dec = new OpusDecoder(48000, 1);
+    private readonly OpusDecoder _dec = new OpusDecoder(OpusAudioEncoder.SampleRate, 1);
     /// <summary>
     /// 5760 = 48000 × 0.120, the longest Opus frame.
     /// </summary>

@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using HostAgent;
 using HostAgent.Platform;
 using Settings;
-using static HostAgent.Service.DALRIVIOService;
 using WinForms = System.Windows.Forms;
 
 internal static class ServiceControl
@@ -78,7 +76,7 @@ internal static class ServiceControl
             try
             {
                 if (p.Id == self) continue;
-                string? img = ProcImagePath(p.Id) ?? (SafePath(p));
+                string? img = ProcImagePath(p.Id) ?? SafePath(p);
                 if (img != null && string.Equals(img, target, StringComparison.OrdinalIgnoreCase))
                 {
                     p.Kill();

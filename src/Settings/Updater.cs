@@ -47,8 +47,7 @@ public static class Updater
         {
             // Drops build metadata after '+', so "2.4.1+abc123" becomes "2.4.1". If the attribute
             // is absent, the result is empty.
-            string raw = (Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "").Split('+')[0].Trim();
-            return raw;
+            return (Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "").Split('+')[0].Trim();
         }
     }
 

@@ -52,8 +52,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
     [DllImport("mfplat.dll", ExactSpelling = true)] private static extern int MFCreateDXGIDeviceManager(out uint resetToken, out nint deviceManager);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] private delegate int ResetDeviceFn(nint self, nint pUnkDevice, uint resetToken);
 
-    internal const uint MftEnumFlags = 0x02 | 0x04 | 0x40; // MFT_ENUM_FLAG_ASYNCMFT | HARDWARE | SORTANDFILTER
-    private const int MFT_OUTPUT_STREAM_PROVIDES_SAMPLES = 0x100;
+    internal const uint MftEnumFlags = Mfg.ENUM_ASYNCMFT | Mfg.ENUM_HARDWARE | Mfg.ENUM_SORTANDFILTER;
     private const int MF_EVENT_FLAG_NO_WAIT = 0x00000001;
     private const uint MF_E_NO_EVENTS_AVAILABLE = 0xC00D3E80u;
 
@@ -110,14 +109,14 @@ internal sealed class HwH264Encoder : IVideoEncoder
         mt.Set(Mfg.MT_FRAME_RATE, ((ulong)(uint)fps << 32) | 1);
         mt.Set(Mfg.MT_INTERLACE, 2u); // MFVideoInterlace_Progressive
         mt.Set(Mfg.MT_PAR, ((ulong)1 << 32) | 1);
-        mt.Set(Mfg.MT_PROFILE, 66u); // eAVEncH264VProfile_Base — browser-friendly
+        mt.Set(Mfg.MT_PROFILE, Mfg.H264_PROFILE_BASE); // eAVEncH264VProfile_Base — browser-friendly
         // At 30 fps this gives 60 frames. Math.Max keeps the value at least 1 when fps is 0.
         mt.Set(Mfg.MT_MAX_KEYFRAME_SPACING, (uint)Math.Max(1, fps * 2)); // keyframe every 2 s
 
         // An encoder MFT needs its output type before its input type. The d3dmgr tag in the
         // message shows which input path was taken.
         try { _t.SetOutputType(0, mt, 0); }
-        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetOutputType: {e.Message}", e); Dispose(); throw fail; }
+        catch (Exception e) { var fail = new InvalidOperationException($"[d3dmgr={_devMgr != 0}] SetOutputType: {e.Message}", e); Dispose(); throw fail; }
 
         // NV12 input: let the MFT pick a compatible available type when on the device manager path
         // (derived from our set output type); otherwise spell it out.
@@ -144,12 +143,12 @@ internal sealed class HwH264Encoder : IVideoEncoder
                 _t.SetInputType(0, inT, 0);
             }
         }
-        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] SetInputType: {e.Message}", e); Dispose(); throw fail; }
+        catch (Exception e) { var fail = new InvalidOperationException($"[d3dmgr={_devMgr != 0}] SetInputType: {e.Message}", e); Dispose(); throw fail; }
 
         var outInfo = _t.GetOutputStreamInfo(0);
         // When the MFT allocates its own output samples, Drain passes no sample and releases each
         // returned one. Otherwise the preallocated _outSample is reused.
-        _providesSamples = (outInfo.Flags & MFT_OUTPUT_STREAM_PROVIDES_SAMPLES) != 0;
+        _providesSamples = (outInfo.Flags & Mfg.OUTPUT_PROVIDES_SAMPLES) != 0;
 
         // The async MFT signals NeedInput and HaveOutput only through this event generator.
         _events = ((SharpGen.Runtime.ComObject)_t).QueryInterface<IMFMediaEventGenerator>();
@@ -159,7 +158,7 @@ internal sealed class HwH264Encoder : IVideoEncoder
             _t.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
             _t.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         }
-        catch (Exception e) { var fail = new InvalidOperationException($"[" + $"d3dmgr={_devMgr != 0}" + $"] BeginStreaming: {e.Message}", e); Dispose(); throw fail; }
+        catch (Exception e) { var fail = new InvalidOperationException($"[d3dmgr={_devMgr != 0}] BeginStreaming: {e.Message}", e); Dispose(); throw fail; }
 
         // ICodecAPI gives runtime bitrate and keyframe control; DALRIVIO_HW_NO_CODECAPI=1 leaves it unbound.
         if (System.Environment.GetEnvironmentVariable("DALRIVIO_HW_NO_CODECAPI") != "1")
@@ -227,11 +226,11 @@ internal sealed class HwH264Encoder : IVideoEncoder
             _credits--;
 
             // One bounded wait for this frame's output.
-            long out_to = Environment.TickCount64 + 200;
+            long outDeadline = Environment.TickCount64 + 200;
             // At most one Drain per call, ending at the first HaveOutput or after about 200 ms.
             // What is drained may belong to an earlier frame. NeedInput events seen here are
             // banked for the next call.
-            while (Environment.TickCount64 < out_to)
+            while (Environment.TickCount64 < outDeadline)
             {
                 var ev = NextEvent(50);
                 if (ev == MediaEventTypes.TransformHaveOutput) { Drain(ms); break; }

@@ -178,8 +178,7 @@ public sealed class RemoteViewSession : IAsyncDisposable
         // Both tracks are receive-only. The controller never sends media, only data-channel
         // messages.
         pc.addTrack(new MediaStreamTrack(vcap, MediaStreamStatusEnum.RecvOnly));
-        var acap = Opus;
-        pc.addTrack(new MediaStreamTrack(acap, MediaStreamStatusEnum.RecvOnly));
+        pc.addTrack(new MediaStreamTrack(Opus, MediaStreamStatusEnum.RecvOnly));
 
         pc.OnVideoFrameReceived += OnVideoFrame;
         pc.OnRtpPacketReceived += OnRtpPacket;
@@ -733,7 +732,7 @@ public sealed class RemoteViewSession : IAsyncDisposable
                 // A new "clipf-begin" replaces any receiver already in progress.
                 case "clipf-begin": _clipRecv = new ClipFiles.Receiver(Log); _clipRecv.Begin("ctrl", false); break;
                 case "clipf-file": _clipRecv?.FileBegin(root.TryGetProperty("rel", out var cr) ? (cr.GetString() ?? "file") : "file",
-                    root.TryGetProperty("size", out var cs2) ? cs2.GetInt64() : 0); break;
+                    root.TryGetProperty("size", out var csz) ? csz.GetInt64() : 0); break;
                 case "clipf-file-end": _clipRecv?.FileEnd(); break;
                 case "clipf-end":
                     {
